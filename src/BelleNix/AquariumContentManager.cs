@@ -57,7 +57,7 @@ internal sealed class AquariumContentManager
                 entry.Size = slimeHutch?.Size ?? new(7, 4);
                 entry.HumanDoor = slimeHutch?.HumanDoor ?? new(3, 3);
                 entry.IndoorMap = AquariumContentManager.InteriorMap;
-                entry.IndoorMapType = "StardewValley.GameLocation";
+                entry.IndoorMapType = "StardewValley.Locations.DecoratableLocation";
                 entry.CollisionMap = null;
                 entry.SeasonOffset = Microsoft.Xna.Framework.Point.Zero;
                 entry.DrawOffset = Microsoft.Xna.Framework.Vector2.Zero;

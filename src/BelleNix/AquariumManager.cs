@@ -998,7 +998,7 @@ public sealed class AquariumManager
     }
   }
 
-  public static void CancelPendingInteractions(bool reset = false)
+  public static void CancelPendingInteractions(bool cancelTouch = false)
   {
     var state = interactions.Value;
     state.Requests.Invalidate();
@@ -1006,7 +1006,7 @@ public sealed class AquariumManager
     // once their lock callback or the next update runs.
     foreach (PendingInteraction request in state.Pending.Values.Where(request => request.Acquired).ToArray())
       FinishInteraction(state, request);
-    if (reset)
+    if (cancelTouch)
       interactions.Value = new InteractionState();
   }
 
