@@ -27,15 +27,15 @@ namespace StardewValley.Buildings {
         public static Building CreateInstanceFromId(string typeId, Vector2 tile) =>
             Game1.buildingData.GetValueOrDefault(typeId)?.BuildingType == typeof(FishPond).FullName ? new FishPond(tile) : new Building(typeId, tile);
 
-        public BuildingData? GetData() => Game1.buildingData.GetValueOrDefault(buildingType.Value ?? "");
-        public GameLocation? GetIndoors() => indoors.Value;
+        public BuildingData GetData() => Game1.buildingData.GetValueOrDefault(buildingType.Value ?? "");
+        public GameLocation GetIndoors() => indoors.Value;
         public Rectangle getSourceRect() => GetData()?.SourceRect ?? new(0, 0, tilesWide.Value * 16, tilesHigh.Value * 16);
 
         /// <summary>Creates the interior from the data's IndoorMap (under Maps/) and IndoorMapType.</summary>
         public void load() {
             if (indoors.Value is not null || GetData() is not { IndoorMap: { } map } data) return;
-            Type type = typeof(GameLocation).Assembly.GetType(data.IndoorMapType ?? typeof(GameLocation).FullName!, throwOnError: true)!;
-            GameLocation interior = (GameLocation)Activator.CreateInstance(type, "Maps/" + map, map)!;
+            Type type = typeof(GameLocation).Assembly.GetType(data.IndoorMapType ?? typeof(GameLocation).FullName, throwOnError: true);
+            GameLocation interior = (GameLocation)Activator.CreateInstance(type, "Maps/" + map, map);
             interior.uniqueName = map + id;
             interior.isStructure.Value = true;
             indoors.Value = interior;
@@ -58,7 +58,7 @@ namespace StardewValley.Buildings {
         public readonly NetBool goldenAnimalCracker = new(), hasCompletedRequest = new();
         public readonly NetRef<Item> neededItem = new(), output = new();
 
-        public FishPondData? GetFishPondData() => fishType.Value is { } fish
+        public FishPondData GetFishPondData() => fishType.Value is { } fish
             ? Game1.content.Load<Dictionary<string, FishPondData>>("Data/FishPondData").GetValueOrDefault(fish)
             : null;
 
@@ -77,7 +77,7 @@ namespace StardewValley.Buildings {
             }
             output.Value ??= ItemRegistry.Create(data.ProducedItemId, goldenAnimalCracker.Value ? 2 : 1);
             if (neededItem.Value is null && currentOccupants.Value >= maxOccupants.Value
-                && data.PopulationGates.TryGetValue(maxOccupants.Value, out string? request)) {
+                && data.PopulationGates.TryGetValue(maxOccupants.Value, out string request)) {
                 string[] parts = request.Split(' ');
                 neededItem.Value = ItemRegistry.Create(parts[0]);
                 neededItemCount.Value = int.Parse(parts[1]);
@@ -96,7 +96,7 @@ namespace StardewValley.Buildings {
 
 namespace StardewValley.GameData.Buildings {
     public class BuildingData {
-        public string? Name, NameForGeneralType, Description, Texture, IndoorMap, IndoorMapType, CollisionMap, Builder, BuildingToUpgrade, BuildCondition, BuildingType;
+        public string Name, NameForGeneralType, Description, Texture, IndoorMap, IndoorMapType, CollisionMap, Builder, BuildingToUpgrade, BuildCondition, BuildingType;
         public Rectangle SourceRect;
         public bool DrawShadow = true;
         public Point Size = new(1, 1), HumanDoor = new(-1, -1), SeasonOffset;
@@ -104,17 +104,17 @@ namespace StardewValley.GameData.Buildings {
         public List<BuildingSkin> Skins = [];
         public List<BuildingDrawLayer> DrawLayers = [];
         public int BuildCost, BuildDays;
-        public List<BuildingMaterial>? BuildMaterials;
-        public Dictionary<string, string>? CustomFields;
+        public List<BuildingMaterial> BuildMaterials;
+        public Dictionary<string, string> CustomFields;
     }
 
     public class BuildingMaterial {
-        public string? ItemId;
+        public string ItemId;
         public int Amount;
     }
 
-    public class BuildingSkin { public string? Id; }
-    public class BuildingDrawLayer { public string? Id; }
+    public class BuildingSkin { public string Id; }
+    public class BuildingDrawLayer { public string Id; }
 }
 
 namespace StardewValley.GameData.FishPonds {
@@ -165,9 +165,9 @@ namespace xTile {
             XElement root = XDocument.Load(path).Root!;
             Map map = new();
             foreach (XElement property in root.Element("properties")?.Elements("property") ?? [])
-                map.Properties[(string)property.Attribute("name")!] = (string)property.Attribute("value")!;
+                map.Properties[(string)property.Attribute("name")] = (string)property.Attribute("value");
             foreach (XElement layer in root.Elements("layer"))
-                map.Layers.Add(new((string)layer.Attribute("name")!, (int)layer.Attribute("width")!, (int)layer.Attribute("height")!));
+                map.Layers.Add(new((string)layer.Attribute("name"), (int)layer.Attribute("width"), (int)layer.Attribute("height")));
             return map;
         }
     }

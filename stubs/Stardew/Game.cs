@@ -11,22 +11,22 @@ using StardewValley.Tools;
 
 namespace StardewValley {
     public class Game1 : Game {
-        public static GraphicsDeviceManager graphics = null!;
+        public static GraphicsDeviceManager graphics;
         public static LocalizedContentManager content = new();
         public static Dictionary<string, BuildingData> buildingData = [];
         public static List<GameLocation> locations = [];
         public static Farmer player = new();
-        public static Farmer? MasterPlayer = player;
-        public static GameLocation? currentLocation;
-        public static IClickableMenu? activeClickableMenu;
-        public static object? locationRequest;
+        public static Farmer MasterPlayer = player;
+        public static GameLocation currentLocation;
+        public static IClickableMenu activeClickableMenu;
+        public static object locationRequest;
         public static Stats stats = new();
         public static ulong uniqueIDForThisGame;
         public static int dayOfMonth = 1;
         public static Rectangle viewport = new(0, 0, 1280, 720);
         public static GameTime currentGameTime = new();
-        public static Texture2D staminaRect = null!;
-        public static SpriteFont smallFont = null!;
+        public static Texture2D staminaRect;
+        public static SpriteFont smallFont;
         public static Color textColor = new(34, 17, 34);
         public static readonly List<string> hudMessages = [];
 
@@ -46,7 +46,7 @@ namespace StardewValley {
         public static Farm getFarm() => locations.OfType<Farm>().First(farm => farm.Name == "Farm");
         public static IEnumerable<Farmer> getAllFarmers() => new[] { MasterPlayer, player }.OfType<Farmer>().Distinct();
 
-        public static GameLocation? getLocationFromNameInLocationsList(string name, bool isStructure = false) =>
+        public static GameLocation getLocationFromNameInLocationsList(string name, bool isStructure = false) =>
             (isStructure ? locations.SelectMany(location => location.buildings).Select(building => building.GetIndoors()) : locations)
             .FirstOrDefault(location => location?.NameOrUniqueName == name);
 
@@ -128,14 +128,14 @@ namespace StardewValley {
         public const int MaxItems = 12;
         public long UniqueMultiplayerID { get; set; }
         public string Name { get; set; } = "";
-        public GameLocation? currentLocation;
+        public GameLocation currentLocation;
         public Vector2 Position;
         public FarmerTeam team = new();
-        public Inventory Items { get; } = [.. new Item?[MaxItems]];
+        public Inventory Items { get; } = [.. new Item[MaxItems]];
         public int CurrentToolIndex;
-        public Item? CurrentItem => Items[CurrentToolIndex];
-        public Tool? CurrentTool => CurrentItem as Tool;
-        public Object? ActiveObject => CurrentItem as Object;
+        public Item CurrentItem => Items[CurrentToolIndex];
+        public Tool CurrentTool => CurrentItem as Tool;
+        public Object ActiveObject => CurrentItem as Object;
 
         public bool couldInventoryAcceptThisItem(Item item) => Items.Contains(null) || FindStack(item) != null;
 
@@ -146,7 +146,7 @@ namespace StardewValley {
             return true;
         }
 
-        private Item? FindStack(Item item) =>
+        private Item FindStack(Item item) =>
             Items.FirstOrDefault(slot => slot != null && slot.canStackWith(item) && slot.Stack + item.Stack <= slot.maximumStackSize());
 
         public void removeItemFromInventory(Item item) {
@@ -188,7 +188,7 @@ namespace StardewValley.TokenizableStrings {
 }
 
 namespace StardewValley.Objects {
-    public sealed class Inventory : List<Item?>, INetObject<NetFields> {
+    public sealed class Inventory : List<Item>, INetObject<NetFields> {
         public NetFields NetFields { get; } = new();
     }
 
@@ -206,15 +206,15 @@ namespace StardewValley.Objects {
         }
 
         public Inventory Items => netItems.Value!;
-        public string? GlobalInventoryId => globalInventoryId.Value;
+        public string GlobalInventoryId => globalInventoryId.Value;
         public SpecialChestTypes SpecialChestType => specialChestType.Value;
         public int GetActualCapacity() => 36;
         public NetMutex GetMutex() => mutex;
         public void clearNulls() => Items.RemoveAll(item => item is null);
 
         /// <summary>Adds onto matching stacks, then into a free slot; returns what didn't fit.</summary>
-        public Item? addItem(Item item) {
-            foreach (Item stack in Items.Where(stack => stack != null && stack.canStackWith(item))!) {
+        public Item addItem(Item item) {
+            foreach (Item stack in Items.Where(stack => stack != null && stack.canStackWith(item))) {
                 int moved = Math.Min(item.Stack, stack.maximumStackSize() - stack.Stack);
                 stack.Stack += moved;
                 item.Stack -= moved;

@@ -9,22 +9,22 @@ using StardewValley.Objects;
 namespace StardewValley {
     public class GameLocation {
         public string Name;
-        public string? uniqueName;
+        public string uniqueName;
         public string NameOrUniqueName => uniqueName ?? Name;
         public readonly NetBool isStructure = new();
-        public readonly xTile.Map? map;
+        public readonly xTile.Map map;
         public ModDataDictionary modData { get; } = new();
         public readonly List<Furniture> furniture = [];
         public readonly OverlaidDictionary Objects = new();
         public readonly List<Building> buildings = [];
-        public Building? ParentBuilding;
+        public Building ParentBuilding;
 
-        public GameLocation(string? mapPath, string name) {
+        public GameLocation(string mapPath, string name) {
             Name = name;
             if (mapPath is not null) map = Game1.content.Load<xTile.Map>(mapPath);
         }
 
-        public Furniture? GetFurnitureAt(Vector2 tile) =>
+        public Furniture GetFurnitureAt(Vector2 tile) =>
             furniture.FirstOrDefault(item => item.GetBoundingBox().Contains((int)tile.X * 64 + 32, (int)tile.Y * 64 + 32));
     }
 
@@ -32,7 +32,7 @@ namespace StardewValley {
         public IEnumerable<KeyValuePair<Vector2, Object>> Pairs => this;
     }
 
-    public class Farm(string? mapPath, string name) : GameLocation(mapPath, name) { }
+    public class Farm(string mapPath, string name) : GameLocation(mapPath, name) { }
 }
 
 namespace StardewValley.Locations {
@@ -40,7 +40,7 @@ namespace StardewValley.Locations {
     /// A location whose walls and floors can be decorated. Its areas come from the map properties
     /// WallIDs and FloorIDs, comma-separated "ID x y width height" entries; an undecorated area reads "0".
     /// </summary>
-    public class DecoratableLocation(string? mapPath, string name) : GameLocation(mapPath, name) {
+    public class DecoratableLocation(string mapPath, string name) : GameLocation(mapPath, name) {
         public readonly List<string> wallpaperIDs = [], floorIDs = [];
         public readonly Dictionary<string, string> appliedWallpaper = [], appliedFloor = [];
 
@@ -58,10 +58,10 @@ namespace StardewValley.Locations {
         }
 
         /// <summary>Sets one area, or every area when none is named.</summary>
-        public void SetWallpaper(string which, string? area) => Apply(wallpaperIDs, appliedWallpaper, which, area);
-        public void SetFloor(string which, string? area) => Apply(floorIDs, appliedFloor, which, area);
+        public void SetWallpaper(string which, string area) => Apply(wallpaperIDs, appliedWallpaper, which, area);
+        public void SetFloor(string which, string area) => Apply(floorIDs, appliedFloor, which, area);
 
-        private static void Apply(List<string> areas, Dictionary<string, string> applied, string which, string? area) {
+        private static void Apply(List<string> areas, Dictionary<string, string> applied, string which, string area) {
             foreach (string id in area is null ? areas : [area]) applied[id] = which;
         }
     }
@@ -78,7 +78,7 @@ namespace StardewValley.Objects {
             ["2322"] = ("Deluxe Fish Tank", 3, true)
         };
         public bool AllowLocalRemoval = true;
-        public GameLocation? Location { get; set; }
+        public GameLocation Location { get; set; }
 
         public Furniture(string itemId, Vector2 tile) {
             QualifiedItemId = "(F)" + itemId;

@@ -19,15 +19,15 @@ public class NetFields : INetSerializable {
 }
 
 public class NetField<T> : NetFields {
-    public T Value { get; set; } = default!;
+    public T Value { get; set; }
 }
 
-public sealed class NetString : NetField<string?> { }
+public sealed class NetString : NetField<string> { }
 public sealed class NetInt : NetField<int> { }
 public sealed class NetBool : NetField<bool> { }
 public sealed class NetLong : NetField<long> { }
 public sealed class NetEnum<T> : NetField<T> where T : struct, Enum { }
-public sealed class NetRef<T> : NetField<T?> where T : class { }
+public sealed class NetRef<T> : NetField<T> where T : class { }
 
 public sealed class NetDictionary<TKey, TValue> : Dictionary<TKey, TValue>, INetSerializable where TKey : notnull {
     public bool NeedsTick { get; set; }
@@ -36,7 +36,7 @@ public sealed class NetDictionary<TKey, TValue> : Dictionary<TKey, TValue>, INet
 
 /// <summary>An event that runs its handlers as soon as it is fired.</summary>
 public sealed class NetEvent0 : NetFields {
-    public event Action? onEvent;
+    public event Action onEvent;
     public void Fire() => onEvent?.Invoke();
 }
 
@@ -47,9 +47,9 @@ public sealed class NetEvent0 : NetFields {
 public sealed class NetMutex : NetFields {
     private const long Free = -1;
     private long owner = Free;
-    private (Action? Acquired, Action? Failed)? request;
+    private (Action Acquired, Action Failed)? request;
 
-    public void RequestLock(Action? acquired = null, Action? failed = null) => request = (acquired, failed);
+    public void RequestLock(Action acquired = null, Action failed = null) => request = (acquired, failed);
 
     public bool IsLocked() => owner != Free;
 

@@ -29,15 +29,15 @@ namespace StardewModdingAPI {
         public string Version { get; init; } = "";
         public string UniqueID { get; init; } = "";
         public string EntryDll { get; init; } = "";
-        public string? MinimumApiVersion { get; init; }
+        public string MinimumApiVersion { get; init; }
     }
 
     public abstract class Mod {
-        public IModHelper Helper { get; internal set; } = null!;
-        public IMonitor Monitor { get; internal set; } = null!;
-        public Manifest ModManifest { get; internal set; } = null!;
+        public IModHelper Helper { get; internal set; }
+        public IMonitor Monitor { get; internal set; }
+        public Manifest ModManifest { get; internal set; }
         public abstract void Entry(IModHelper helper);
-        public virtual object? GetApi() => null;
+        public virtual object GetApi() => null;
     }
 
     public sealed class InputHelper {
@@ -77,9 +77,9 @@ namespace StardewModdingAPI {
         public static readonly List<Mod> Mods = [];
 
         public static Mod LoadMod(string folder) {
-            Manifest manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(Path.Combine(folder, "manifest.json")))!;
+            Manifest manifest = JsonSerializer.Deserialize<Manifest>(File.ReadAllText(Path.Combine(folder, "manifest.json")));
             Assembly assembly = Assembly.LoadFrom(Path.Combine(folder, manifest.EntryDll));
-            Mod mod = (Mod)Activator.CreateInstance(assembly.GetTypes().Single(type => type.IsSubclassOf(typeof(Mod)) && !type.IsAbstract))!;
+            Mod mod = (Mod)Activator.CreateInstance(assembly.GetTypes().Single(type => type.IsSubclassOf(typeof(Mod)) && !type.IsAbstract));
             mod.ModManifest = manifest;
             mod.Monitor = new Monitor(manifest.Name);
             mod.Helper = new ModHelper(folder);
@@ -90,12 +90,12 @@ namespace StardewModdingAPI {
             return mod;
         }
 
-        public static void Raise<T>(Func<ModEvents, EventHandler<T>?> handler, T args) {
+        public static void Raise<T>(Func<ModEvents, EventHandler<T>> handler, T args) {
             foreach (Mod mod in Mods) handler(mod.Helper.Events)?.Invoke(mod, args);
         }
 
         public static void Warp(GameLocation location) {
-            GameLocation? old = Game1.currentLocation;
+            GameLocation old = Game1.currentLocation;
             Game1.player.currentLocation = Game1.currentLocation = location;
             Raise(events => events.Player.Warped, new WarpedEventArgs(Game1.player, old, location));
         }
@@ -112,7 +112,7 @@ namespace StardewModdingAPI.Utilities {
     public sealed class PerScreen<T>(Func<T> create) {
         private readonly Dictionary<int, T> values = [];
         public T Value {
-            get => values.TryGetValue(Context.ScreenId, out T? value) ? value : values[Context.ScreenId] = create();
+            get => values.TryGetValue(Context.ScreenId, out T value) ? value : values[Context.ScreenId] = create();
             set => values[Context.ScreenId] = value;
         }
     }
@@ -126,15 +126,15 @@ namespace StardewModdingAPI.Events {
         public readonly InputEvents Input = new();
         public readonly DisplayEvents Display = new();
     }
-    public sealed class ContentEvents { public EventHandler<AssetRequestedEventArgs>? AssetRequested; }
+    public sealed class ContentEvents { public EventHandler<AssetRequestedEventArgs> AssetRequested; }
     public sealed class GameLoopEvents {
-        public EventHandler<EventArgs>? SaveLoaded, DayStarted, UpdateTicked, ReturnedToTitle;
+        public EventHandler<EventArgs> SaveLoaded, DayStarted, UpdateTicked, ReturnedToTitle;
     }
-    public sealed class PlayerEvents { public EventHandler<WarpedEventArgs>? Warped; }
-    public sealed class InputEvents { public EventHandler<ButtonPressedEventArgs>? ButtonPressed; }
-    public sealed class DisplayEvents { public EventHandler<RenderedWorldEventArgs>? RenderedWorld; }
+    public sealed class PlayerEvents { public EventHandler<WarpedEventArgs> Warped; }
+    public sealed class InputEvents { public EventHandler<ButtonPressedEventArgs> ButtonPressed; }
+    public sealed class DisplayEvents { public EventHandler<RenderedWorldEventArgs> RenderedWorld; }
 
-    public sealed record WarpedEventArgs(Farmer Player, GameLocation? OldLocation, GameLocation NewLocation) {
+    public sealed record WarpedEventArgs(Farmer Player, GameLocation OldLocation, GameLocation NewLocation) {
         public bool IsLocalPlayer => Player == Game1.player;
     }
     public sealed record CursorPosition(Vector2 GrabTile);
@@ -157,7 +157,7 @@ namespace StardewModdingAPI.Events {
 
     /// <summary>Raised for one mod when an asset loads; it can supply the asset from its folder or edit it.</summary>
     public sealed class AssetRequestedEventArgs(string name, string modFolder) {
-        internal Func<object>? Load;
+        internal Func<object> Load;
         internal readonly List<Action<AssetData>> Edits = [];
         public AssetName NameWithoutLocale { get; } = new(name);
         public void LoadFromModFile<T>(string relativePath, AssetLoadPriority priority) where T : notnull =>
@@ -176,7 +176,7 @@ namespace StardewValley {
 
         public T Load<T>(string assetName) {
             assetName = assetName.Replace('\\', '/');
-            Func<object>? load = BaseAssets.GetValueOrDefault(assetName);
+            Func<object> load = BaseAssets.GetValueOrDefault(assetName);
             List<Action<AssetData>> edits = [];
             foreach (Mod mod in SCore.Mods) {
                 AssetRequestedEventArgs e = new(assetName, mod.Helper.DirectoryPath);
