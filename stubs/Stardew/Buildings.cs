@@ -114,7 +114,7 @@ namespace StardewValley.GameData.Buildings {
     }
 
     public class BuildingSkin { public string Id; }
-    public class BuildingDrawLayer { public string Id; }
+    public class BuildingDrawLayer { }
 }
 
 namespace StardewValley.GameData.FishPonds {
@@ -167,10 +167,10 @@ namespace xTile {
             foreach (XElement property in root.Element("properties")?.Elements("property") ?? [])
                 map.Properties[(string)property.Attribute("name")] = (string)property.Attribute("value");
             foreach (XElement layer in root.Elements("layer"))
-                map.Layers.Add(new((string)layer.Attribute("name"), (int)layer.Attribute("width"), (int)layer.Attribute("height")));
+                map.Layers.Add(new((string)layer.Attribute("name")));
             return map;
         }
     }
 
-    public sealed record Layer(string Id, int LayerWidth, int LayerHeight);
+    public sealed record Layer(string Id);
 }

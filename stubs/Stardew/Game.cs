@@ -67,7 +67,6 @@ namespace StardewValley {
         public string QualifiedItemId { get; init; } = "";
         public string ItemId => QualifiedItemId[(QualifiedItemId.IndexOf(')') + 1)..];
         public string Name { get; set; } = "";
-        public string DisplayName => Name;
         public int Category { get; set; }
         public int Stack { get; set; } = 1;
         public virtual int maximumStackSize() => 999;
@@ -114,7 +113,7 @@ namespace StardewValley {
         public static T Create<T>(string itemId, int amount = 1) where T : Item => (T)Create(itemId, amount);
 
         public static ParsedItemData GetDataOrErrorItem(string itemId) =>
-            items.TryGetValue(itemId, out var data) ? new(itemId, data.Name, data.Category) : new(itemId, "Error Item", 0);
+            items.TryGetValue(itemId, out var data) ? new(data.Name, data.Category) : new("Error Item", 0);
 
         public static ItemTypeDefinition RequireTypeDefinition(string typeDefinitionId) => new(typeDefinitionId);
     }
@@ -157,8 +156,7 @@ namespace StardewValley {
 }
 
 namespace StardewValley.ItemTypeDefinitions {
-    public sealed class ParsedItemData(string qualifiedItemId, string displayName, int category) {
-        public string QualifiedItemId => qualifiedItemId;
+    public sealed class ParsedItemData(string displayName, int category) {
         public string DisplayName => displayName;
         public int Category => category;
         /// <summary>Item art isn't available: every item shows as a blank white square.</summary>

@@ -10,7 +10,7 @@ using StardewValley;
 using StardewValley.GameData.Buildings;
 
 namespace StardewModdingAPI {
-    public enum LogLevel { Trace, Debug, Info, Warn, Error, Alert }
+    public enum LogLevel { Trace, Info, Warn, Error }
 
     public interface IMonitor {
         void Log(string message, LogLevel level = LogLevel.Trace);
@@ -25,11 +25,9 @@ namespace StardewModdingAPI {
 
     public sealed class Manifest {
         public string Name { get; init; } = "";
-        public string Author { get; init; } = "";
         public string Version { get; init; } = "";
         public string UniqueID { get; init; } = "";
         public string EntryDll { get; init; } = "";
-        public string MinimumApiVersion { get; init; }
     }
 
     public abstract class Mod {
@@ -65,11 +63,11 @@ namespace StardewModdingAPI {
         public static int ScreenId { get; set; }
     }
 
-    public enum SButton { None, MouseLeft, MouseRight, ControllerA, ControllerX, C, X }
+    public enum SButton { MouseLeft, MouseRight, ControllerA, ControllerX }
 
     public static class SButtonExtensions {
-        public static bool IsActionButton(this SButton button) => button is SButton.MouseRight or SButton.X or SButton.ControllerA;
-        public static bool IsUseToolButton(this SButton button) => button is SButton.MouseLeft or SButton.C or SButton.ControllerX;
+        public static bool IsActionButton(this SButton button) => button is SButton.MouseRight or SButton.ControllerA;
+        public static bool IsUseToolButton(this SButton button) => button is SButton.MouseLeft or SButton.ControllerX;
     }
 
     /// <summary>The loader and the host's side of the events.</summary>
@@ -95,9 +93,8 @@ namespace StardewModdingAPI {
         }
 
         public static void Warp(GameLocation location) {
-            GameLocation old = Game1.currentLocation;
             Game1.player.currentLocation = Game1.currentLocation = location;
-            Raise(events => events.Player.Warped, new WarpedEventArgs(Game1.player, old, location));
+            Raise(events => events.Player.Warped, new WarpedEventArgs(Game1.player, location));
         }
 
         /// <summary>Raises ButtonPressed and tells whether a mod suppressed the button.</summary>
@@ -134,7 +131,7 @@ namespace StardewModdingAPI.Events {
     public sealed class InputEvents { public EventHandler<ButtonPressedEventArgs> ButtonPressed; }
     public sealed class DisplayEvents { public EventHandler<RenderedWorldEventArgs> RenderedWorld; }
 
-    public sealed record WarpedEventArgs(Farmer Player, GameLocation OldLocation, GameLocation NewLocation) {
+    public sealed record WarpedEventArgs(Farmer Player, GameLocation NewLocation) {
         public bool IsLocalPlayer => Player == Game1.player;
     }
     public sealed record CursorPosition(Vector2 GrabTile);
@@ -146,7 +143,6 @@ namespace StardewModdingAPI.Events {
     public sealed class AssetName(string name) {
         public bool IsEquivalentTo(string other) =>
             string.Equals(name.Replace('\\', '/'), other.Replace('\\', '/'), StringComparison.OrdinalIgnoreCase);
-        public override string ToString() => name;
     }
 
     public sealed class AssetData(object data) {

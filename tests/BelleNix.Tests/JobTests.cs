@@ -90,7 +90,7 @@ public sealed class JobTests {
         FishTankFurniture tank = (FishTankFurniture)EnterTank("698", 3, 3);
         GameLocation interior = Game1.currentLocation!;
         interior.furniture.RemoveAt(7);
-        SCore.Raise(events => events.Player.Warped, new WarpedEventArgs(new Farmer { UniqueMultiplayerID = 2 }, null, interior));
+        SCore.Raise(events => events.Player.Warped, new WarpedEventArgs(new Farmer { UniqueMultiplayerID = 2 }, interior));
         Assert.Equal(8, interior.furniture.OfType<FishTankFurniture>().Count());
         tank = (FishTankFurniture)interior.furniture[0];
         tank.tankFish.Clear();
