@@ -58,9 +58,7 @@ namespace StardewValley.Buildings {
         public readonly NetBool goldenAnimalCracker = new(), hasCompletedRequest = new();
         public readonly NetRef<Item> neededItem = new(), output = new();
 
-        public FishPondData GetFishPondData() => fishType.Value is { } fish
-            ? Game1.content.Load<Dictionary<string, FishPondData>>("Data/FishPondData").GetValueOrDefault(fish)
-            : null;
+        public FishPondData GetFishPondData() => Game1.fishPondData.GetValueOrDefault(fishType.Value ?? "");
 
         /// <summary>The limit is the lowest gate not yet unlocked, else the fish's maximum population.</summary>
         public void UpdateMaximumOccupancy() {

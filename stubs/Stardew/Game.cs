@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using Netcode;
 using StardewValley.GameData.Buildings;
+using StardewValley.GameData.FishPonds;
 using StardewValley.ItemTypeDefinitions;
 using StardewValley.Menus;
 using StardewValley.Objects;
@@ -14,6 +15,7 @@ namespace StardewValley {
         public static GraphicsDeviceManager graphics;
         public static LocalizedContentManager content = new();
         public static Dictionary<string, BuildingData> buildingData = [];
+        public static Dictionary<string, FishPondData> fishPondData = [];
         public static List<GameLocation> locations = [];
         public static Farmer player = new();
         public static Farmer MasterPlayer = player;

@@ -8,6 +8,7 @@ using StardewModdingAPI;
 using StardewModdingAPI.Events;
 using StardewValley;
 using StardewValley.GameData.Buildings;
+using StardewValley.GameData.FishPonds;
 
 namespace StardewModdingAPI {
     public enum LogLevel { Trace, Info, Warn, Error }
@@ -85,6 +86,7 @@ namespace StardewModdingAPI {
             mod.Entry(mod.Helper);
             // The game reads its data once the mods can edit it.
             Game1.buildingData = Game1.content.Load<Dictionary<string, BuildingData>>("Data/Buildings");
+            Game1.fishPondData = Game1.content.Load<Dictionary<string, FishPondData>>("Data/FishPondData");
             return mod;
         }
 
