@@ -163,13 +163,19 @@ public sealed class AquariumManager
     {
       FishTankFurniture tank = furnitureTanks[index];
       tank.AllowLocalRemoval = false;
-      // Snapshots are reapplied only after a rebuild, and any beyond eight are not placed in a
-      // tank.
+      // Snapshots are reapplied by index only after a rebuild.
       if (furnitureMismatch && index < pondSnapshot.Count)
         pondSnapshot[index].Apply(tank);
       else
         SyncVisibleFish(tank);
     }
+
+    // Snapshots beyond the eight tiles (legacy tanks beside eight placed tanks, or extra tanks) go
+    // into the tanks holding no fish or output, so their state isn't lost with the removed tanks.
+    Queue<PondSnapshot> unplaced = new(pondSnapshot.Skip(furnitureTanks.Count).Where(snapshot => snapshot.HoldsState));
+    foreach (FishTankFurniture tank in furnitureTanks.Where(tank => !PondSnapshot.FromTank(tank).HoldsState))
+      if (unplaced.TryDequeue(out PondSnapshot snapshot))
+        snapshot.Apply(tank);
   }
 
   private static void ApplyDefaultDecor(Building aquarium, GameLocation interior)
@@ -319,6 +325,8 @@ public sealed class AquariumManager
   private readonly record struct PondSnapshot(string? FishId, int Count, int Capacity, int LastGate, int Days, bool GoldenCracker,
     string? RequestId, int RequestCount, SObject? Output)
   {
+    public bool HoldsState => !string.IsNullOrWhiteSpace(FishId) || Output != null;
+
     public static PondSnapshot From(FishPond pond)
     {
       return new PondSnapshot(pond.fishType.Value, pond.currentOccupants.Value, pond.maxOccupants.Value, pond.lastUnlockedPopulationGate.Value,

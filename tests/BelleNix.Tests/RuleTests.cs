@@ -72,6 +72,14 @@ public sealed class RuleTests {
         Assert.Empty(interior.Objects);
         SObject tank = Api.GetTanks(interior.ParentBuilding!)[0];
         Assert.Equal(("800", "2", 3), (tank.Get("Fish"), tank.Get("Count"), tank.heldObject.Value!.Stack));
+
+        // Beside the eight tanks already in place, a legacy tank's state goes into the first empty one.
+        SObject second = ItemRegistry.Create<SObject>("(BC)" + AquariumManager.LegacyTankItemId);
+        second.modData["garnovex.HomesteadFarmhands/Aquarium/Fish"] = "698";
+        interior.Objects[new Vector2(5, 5)] = second;
+        Api.EnsureInterior(interior.ParentBuilding!);
+        Assert.Empty(interior.Objects);
+        Assert.Equal(["800", "698", null], Api.GetTanks(interior.ParentBuilding!).Take(3).Select(furniture => furniture.Get("Fish")));
     }
 
     [Fact]
