@@ -32,9 +32,9 @@ internal sealed class AquariumContentManager
                 IDictionary<string, BuildingData> data = asset.AsDictionary<string, BuildingData>().Data;
                 // The pond is hidden from the builder rather than removed, so pond buildings
                 // already placed keep their data; its cost and materials are reused below.
-                data.TryGetValue("Fish Pond", out BuildingData? terrace);
-                if (terrace is not null)
-                    terrace.BuildCondition = "FALSE";
+                data.TryGetValue("Fish Pond", out BuildingData? fishPond);
+                if (fishPond is not null)
+                    fishPond.BuildCondition = "FALSE";
                 else
                     this.monitor.Log("Data/Buildings has no Fish Pond entry; its carpenter entry couldn't be retired.", LogLevel.Error);
                 // Shed is the template; without it nothing is registered, and the pond stays
@@ -64,11 +64,11 @@ internal sealed class AquariumContentManager
                 // Cleared so the Shed's skins and layers don't draw over the aquarium texture.
                 entry.Skins = new() { };
                 entry.DrawLayers = new() { };
-                entry.Builder = terrace?.Builder ?? "Robin";
-                entry.BuildCost = terrace?.BuildCost ?? 5000;
-                entry.BuildDays = terrace?.BuildDays ?? 2;
+                entry.Builder = fishPond?.Builder ?? "Robin";
+                entry.BuildCost = fishPond?.BuildCost ?? 5000;
+                entry.BuildDays = fishPond?.BuildDays ?? 2;
                 // Each material is cloned so the two buildings never share entries.
-                entry.BuildMaterials = terrace?.BuildMaterials?.Select(PublicMemberCloner.ShallowClone<BuildingMaterial>).ToList() ?? new();
+                entry.BuildMaterials = fishPond?.BuildMaterials?.Select(PublicMemberCloner.ShallowClone<BuildingMaterial>).ToList() ?? new();
                 entry.BuildingToUpgrade = null;
                 entry.BuildCondition = null;
                 // Copied with ordinal keys so adding the marker leaves the Shed's dictionary

@@ -76,10 +76,10 @@ public sealed class AquariumManager
     if (!Context.IsMainPlayer || !Context.IsWorldReady)
       return;
 
-    GameLocation? optimisticInterior = aquarium.GetIndoors();
+    GameLocation? existingInterior = aquarium.GetIndoors();
     // Rebuilding the interior while any tank is locked or still replicating would overwrite state
     // another player is changing, so the whole pass is skipped and retried on a later call.
-    if (optimisticInterior?.furniture.OfType<FishTankFurniture>().Any(tank => tank.mutex.IsLocked() || !IsTankStateSettled(tank)) == true)
+    if (existingInterior?.furniture.OfType<FishTankFurniture>().Any(tank => tank.mutex.IsLocked() || !IsTankStateSettled(tank)) == true)
       return;
 
     BuildingData? data = aquarium.GetData();
@@ -106,7 +106,7 @@ public sealed class AquariumManager
 
     // Legacy tanks stored as placed objects are snapshotted in row-major order and appended after
     // the existing furniture tanks, so their state is carried into the new furniture.
-    List<PondSnapshot> allOutdoorPonds = interior.Objects.Pairs
+    List<PondSnapshot> legacyTanks = interior.Objects.Pairs
       .Where(pair => IsTank(pair.Value))
       .OrderBy(pair => pair.Key.Y)
       .ThenBy(pair => pair.Key.X)
@@ -127,7 +127,7 @@ public sealed class AquariumManager
       .ThenBy(tank => tank.TileLocation.X)
       .ToList();
     string furnitureId = GetTankFurnitureId();
-    List<PondSnapshot> pondSnapshot = furnitureTanks.Select(PondSnapshot.FromTank).Concat(allOutdoorPonds).ToList();
+    List<PondSnapshot> snapshots = furnitureTanks.Select(PondSnapshot.FromTank).Concat(legacyTanks).ToList();
     // Any wrong count, wrong furniture item or wrong tile forces all furniture tanks to be
     // rebuilt, because tank state is matched to tiles by row-major index.
     bool furnitureMismatch = furnitureTanks.Count != TankTiles.Length
@@ -164,15 +164,15 @@ public sealed class AquariumManager
       FishTankFurniture tank = furnitureTanks[index];
       tank.AllowLocalRemoval = false;
       // Snapshots are reapplied by index only after a rebuild.
-      if (furnitureMismatch && index < pondSnapshot.Count)
-        pondSnapshot[index].Apply(tank);
+      if (furnitureMismatch && index < snapshots.Count)
+        snapshots[index].Apply(tank);
       else
         SyncVisibleFish(tank);
     }
 
     // Snapshots beyond the eight tiles (legacy tanks beside eight placed tanks, or extra tanks) go
     // into the tanks holding no fish or output, so their state isn't lost with the removed tanks.
-    Queue<PondSnapshot> unplaced = new(pondSnapshot.Skip(furnitureTanks.Count).Where(snapshot => snapshot.HoldsState));
+    Queue<PondSnapshot> unplaced = new(snapshots.Skip(furnitureTanks.Count).Where(snapshot => snapshot.HoldsState));
     foreach (FishTankFurniture tank in furnitureTanks.Where(tank => !PondSnapshot.FromTank(tank).HoldsState))
       if (unplaced.TryDequeue(out PondSnapshot snapshot))
         snapshot.Apply(tank);
@@ -463,9 +463,9 @@ public sealed class AquariumManager
         return true;
       }
 
-      string? active = tank.modData.GetValueOrDefault(RequestKey);
+      string? requestId = tank.modData.GetValueOrDefault(RequestKey);
       int remaining = ReadInt(tank, RequestCountKey);
-      if (remaining > 0 && activeObject.QualifiedItemId == active)
+      if (remaining > 0 && activeObject.QualifiedItemId == requestId)
       {
         activeObject.Stack--;
         if (activeObject.Stack <= 0)
@@ -1006,7 +1006,7 @@ public sealed class AquariumManager
     }
   }
 
-  public static void CancelPendingInteractions(bool cancelTouch = false)
+  public static void CancelPendingInteractions(bool reset = false)
   {
     var state = interactions.Value;
     state.Requests.Invalidate();
@@ -1014,7 +1014,7 @@ public sealed class AquariumManager
     // once their lock callback or the next update runs.
     foreach (PendingInteraction request in state.Pending.Values.Where(request => request.Acquired).ToArray())
       FinishInteraction(state, request);
-    if (cancelTouch)
+    if (reset)
       interactions.Value = new InteractionState();
   }
 

@@ -64,9 +64,9 @@ public sealed class ModEntry : Mod {
             }
         };
         helper.Events.GameLoop.UpdateTicked += (_, _) => AquariumManager.UpdatePendingInteractions();
-        // cancelTouch also drops state that the in-session cancels keep; it's used here and on
+        // reset also drops state that the in-session cancels keep; it's used here and on
         // save load.
-        helper.Events.GameLoop.ReturnedToTitle += (_, _) => AquariumManager.CancelPendingInteractions(cancelTouch: true);
+        helper.Events.GameLoop.ReturnedToTitle += (_, _) => AquariumManager.CancelPendingInteractions(reset: true);
         helper.Events.Input.ButtonPressed += OnButtonPressed;
         helper.Events.Display.RenderedWorld += (_, e) => {
             manager.DrawExteriorAnimations(e.SpriteBatch);
@@ -86,7 +86,7 @@ public sealed class ModEntry : Mod {
     /// Save load migrates before ensuring interiors so newly migrated aquariums get interiors.
     /// </summary>
     private void InitializeSave() {
-        AquariumManager.CancelPendingInteractions(cancelTouch: true);
+        AquariumManager.CancelPendingInteractions(reset: true);
         manager!.MigrateOutdoorPonds();
         manager.EnsureAllInteriors();
     }
