@@ -77,7 +77,7 @@ internal sealed class AquariumContentManager
                 {
                     ["garnovex.HomesteadFarmhands/Aquarium"] = "true"
                 };
-                data["garnovex.HomesteadFarmhands_Aquarium"] = entry;
+                data[AquariumManager.BuildingId] = entry;
             });
     }
 }

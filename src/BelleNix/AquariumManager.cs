@@ -191,16 +191,16 @@ public sealed class AquariumManager
     if (aquarium.modData.ContainsKey(PreviousDecorKey))
     {
       foreach (string area in decor.wallpaperIDs.Where(area =>
-                 decor.appliedWallpaper.TryGetValue(area, out string? id) && AquariumDecorDefaults.ShouldReplaceExisting(id, "83")).ToArray())
-        decor.SetWallpaper("106", area);
+                 decor.appliedWallpaper.TryGetValue(area, out string? id) && AquariumDecorDefaults.ShouldReplaceExisting(id, AquariumDecorDefaults.PreviousWallpaper)).ToArray())
+        decor.SetWallpaper(AquariumDecorDefaults.Wallpaper, area);
       foreach (string area in decor.floorIDs.Where(area =>
-                 decor.appliedFloor.TryGetValue(area, out string? id) && AquariumDecorDefaults.ShouldReplaceExisting(id, "0")).ToArray())
-        decor.SetFloor("65", area);
+                 decor.appliedFloor.TryGetValue(area, out string? id) && AquariumDecorDefaults.ShouldReplaceExisting(id, AquariumDecorDefaults.PreviousFlooring)).ToArray())
+        decor.SetFloor(AquariumDecorDefaults.Flooring, area);
     }
     else
     {
-      decor.SetWallpaper("106", null);
-      decor.SetFloor("65", null);
+      decor.SetWallpaper(AquariumDecorDefaults.Wallpaper, null);
+      decor.SetFloor(AquariumDecorDefaults.Flooring, null);
     }
 
     aquarium.modData[DecorKey] = "true";
@@ -832,7 +832,7 @@ public sealed class AquariumManager
   {
     IReadOnlyList<SObject> tanks = GetTanks(aquarium);
     // Requires all eight tanks to exist and each to hold at least one fish.
-    return tanks.Count == 8 && tanks.All(tank =>
+    return tanks.Count == TankTiles.Length && tanks.All(tank =>
       !string.IsNullOrWhiteSpace(tank.modData.GetValueOrDefault(FishKey)) && ReadInt(tank, CountKey) > 0);
   }
 

@@ -115,15 +115,15 @@ internal sealed class AquariumValidationSuite {
             failures.Add("Aquarium tanks do not have independent simulation identities");
         if ((aquarium?.GetIndoors() as DecoratableLocation) is { } stylableInterior)
             if (!stylableInterior.appliedWallpaper.Keys.Any() || !stylableInterior.appliedFloor.Keys.Any()
-                || stylableInterior.appliedWallpaper.Values.Any(value => value != "106")
-                || stylableInterior.appliedFloor.Values.Any(value => value != "65"))
+                || stylableInterior.appliedWallpaper.Values.Any(value => value != AquariumDecorDefaults.Wallpaper)
+                || stylableInterior.appliedFloor.Values.Any(value => value != AquariumDecorDefaults.Flooring))
                 failures.Add("Aquarium did not initialize with the requested Catalogue wallpaper and flooring");
         if (!blockedOutputPreserved) failures.Add("full HARVEST did not preserve pending output");
         if (!requestIndicatorReady) failures.Add("pending population request did not qualify for an in-world indicator");
         if (!serviceCompleted) failures.Add("output/request service did not complete");
         if (tanks.FirstOrDefault()?.heldObject.Value is not null) failures.Add("collected output remained in the tank");
         // Requires the stored count to be exactly "0"; a missing key also fails.
-        if (tanks.FirstOrDefault()?.modData.GetValueOrDefault("garnovex.HomesteadFarmhands/Aquarium/RequestCount") != "0") failures.Add("population request remained incomplete");
+        if (tanks.FirstOrDefault()?.modData.GetValueOrDefault(AquariumManager.RequestCountKey) != "0") failures.Add("population request remained incomplete");
         if (harvest?.Items.Where(item => item?.QualifiedItemId == "(O)812").Sum(item => item.Stack) != 7)
             failures.Add("HARVEST did not receive the complete Aquarium output stack");
         if (tanks.Count > 1 && tanks[1].modData.GetValueOrDefault("garnovex.HomesteadFarmhands/Aquarium/GoldenCracker") != "true")

@@ -25,7 +25,7 @@ public sealed class BelleNixApi : IBelleNixApi {
         AquariumManager.ConfigureFixtureTank(tank, fishId, population, lastUnlockedGate, goldenCracker);
     public string DescribeTanks(StardewValley.Buildings.Building aquarium) => AquariumManager.DescribeTanks(aquarium);
     public bool AllTanksStocked(StardewValley.Buildings.Building aquarium) => AquariumManager.AllTanksStocked(aquarium);
-    public string GetRequestCountKey() => "garnovex.HomesteadFarmhands/Aquarium/RequestCount";
+    public string GetRequestCountKey() => AquariumManager.RequestCountKey;
     public IDictionary<string, int> Service(Farm farm, Chest supply, Chest harvest) => manager.Service(farm, supply, harvest);
     /// <summary>
     /// One suite, "aquarium", which depends on the "world" suite; the suiteId arguments below are
