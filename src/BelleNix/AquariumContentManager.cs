@@ -62,8 +62,8 @@ internal sealed class AquariumContentManager
                 entry.SeasonOffset = Microsoft.Xna.Framework.Point.Zero;
                 entry.DrawOffset = Microsoft.Xna.Framework.Vector2.Zero;
                 // Cleared so the Shed's skins and layers don't draw over the aquarium texture.
-                entry.Skins = new() { };
-                entry.DrawLayers = new() { };
+                entry.Skins = new();
+                entry.DrawLayers = new();
                 entry.Builder = fishPond?.Builder ?? "Robin";
                 entry.BuildCost = fishPond?.BuildCost ?? 5000;
                 entry.BuildDays = fishPond?.BuildDays ?? 2;

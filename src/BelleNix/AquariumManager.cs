@@ -1,15 +1,12 @@
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
-using Netcode;
 using StardewModdingAPI;
 using StardewModdingAPI.Utilities;
 using StardewValley;
 using StardewValley.Buildings;
 using StardewValley.GameData.Buildings;
-using StardewValley.GameData.FishPonds;
 using StardewValley.ItemTypeDefinitions;
 using StardewValley.Locations;
-using StardewValley.Menus;
 using StardewValley.Objects;
 using StardewValley.Tools;
 using DalroVel.Multiplayer;
@@ -283,11 +280,9 @@ public sealed class AquariumManager
             continue;
           }
 
-          string? requestId = tankRequestId;
-
           // Copied with ToArray because emptied stacks are removed from supply.Items inside the
           // loop.
-          foreach (Item item in supply.Items.Where(item => item != null && item.QualifiedItemId == requestId).ToArray())
+          foreach (Item item in supply.Items.Where(item => item != null && item.QualifiedItemId == tankRequestId).ToArray())
           {
             int take = Math.Min(tankRequestRemaining, item.Stack);
             item.Stack -= take;
@@ -392,9 +387,9 @@ public sealed class AquariumManager
         farm.buildings.Add(aquarium);
         aquarium.UpdateIndoorParent();
         EnsureInterior(aquarium);
-        SObject[] tanks = GetTanks(aquarium).ToArray();
+        IReadOnlyList<SObject> tanks = GetTanks(aquarium);
         int count = Math.Min(TankTiles.Length, snapshots.Count - index);
-        for (int tankIndex = 0; tankIndex < count && tankIndex < tanks.Length; tankIndex++)
+        for (int tankIndex = 0; tankIndex < count && tankIndex < tanks.Count; tankIndex++)
         {
           PondSnapshot snapshot = snapshots[index + tankIndex];
           snapshot.Apply(tanks[tankIndex]);
@@ -603,7 +598,7 @@ public sealed class AquariumManager
     pond.output.Value = CopyStack(tank.heldObject.Value);
     string? request = tank.modData.GetValueOrDefault(RequestKey);
     if (!string.IsNullOrWhiteSpace(request))
-      pond.neededItem.Value = ItemRegistry.Create(request!);
+      pond.neededItem.Value = ItemRegistry.Create(request);
     pond.neededItemCount.Value = ReadInt(tank, RequestCountKey);
     return pond;
   }
@@ -694,8 +689,8 @@ public sealed class AquariumManager
     Item chosen = tanks.Where(tank => tank.getTilesWide() == 3)
                .OrderBy(tank => !tank.Name.Contains("Deluxe Fish Tank", StringComparison.OrdinalIgnoreCase) ? 1 : 0)
                .FirstOrDefault()
-      ?? (Item?)tanks.Where(tank => tank.getTilesWide() >= 3).OrderBy(tank => tank.getTilesWide()).FirstOrDefault()
-      ?? (Item?)tanks.OrderByDescending(tank => tank.getTilesWide()).FirstOrDefault()
+      ?? tanks.Where(tank => tank.getTilesWide() >= 3).OrderBy(tank => tank.getTilesWide()).FirstOrDefault()
+      ?? tanks.OrderByDescending(tank => tank.getTilesWide()).FirstOrDefault()
       ?? throw new InvalidOperationException("Stardew's furniture data contains no usable fish tank.");
 
     return tankFurnitureId = chosen.ItemId;

@@ -5,7 +5,6 @@ using StardewValley;
 using StardewValley.Buildings;
 using StardewValley.Locations;
 using StardewValley.Objects;
-using StardewValley.TokenizableStrings;
 using Object = StardewValley.Object;
 
 namespace BelleNix;
@@ -45,7 +44,7 @@ internal sealed class AquariumValidationSuite {
         Farm farm = GetHostHomestead() ?? throw new InvalidOperationException("The host doesn't have an assigned Homestead for the Aquarium fixture.");
         // The pond gets a pending request and a stack of 7 output so both service paths can be
         // checked.
-        var pond = new FishPond(new Microsoft.Xna.Framework.Vector2(4, 4));
+        var pond = new FishPond(new Vector2(4, 4));
         pond.parentLocationName.Value = farm.NameOrUniqueName;
         pond.owner.Value = Game1.player.UniqueMultiplayerID;
         pond.fishType.Value = "698";
@@ -113,7 +112,7 @@ internal sealed class AquariumValidationSuite {
         if (interior is not null && tanks.Select(tank => AquariumSimulationIdentity.GetPondTile(
             interior.NameOrUniqueName, (int)tank.TileLocation.X, (int)tank.TileLocation.Y)).Distinct().Count() != tanks.Count)
             failures.Add("Aquarium tanks do not have independent simulation identities");
-        if ((aquarium?.GetIndoors() as DecoratableLocation) is { } stylableInterior)
+        if (interior is DecoratableLocation stylableInterior)
             if (!stylableInterior.appliedWallpaper.Keys.Any() || !stylableInterior.appliedFloor.Keys.Any()
                 || stylableInterior.appliedWallpaper.Values.Any(value => value != AquariumDecorDefaults.Wallpaper)
                 || stylableInterior.appliedFloor.Values.Any(value => value != AquariumDecorDefaults.Flooring))

@@ -182,11 +182,6 @@ namespace StardewValley.Menus {
     }
 }
 
-namespace StardewValley.TokenizableStrings {
-    /// <summary>Named by a using directive; nothing of it is called.</summary>
-    public static class TokenParser { }
-}
-
 namespace StardewValley.Objects {
     public sealed class Inventory : List<Item>, INetObject<NetFields> {
         public NetFields NetFields { get; } = new();
