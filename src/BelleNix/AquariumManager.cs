@@ -170,9 +170,8 @@ public sealed class AquariumManager
     // Snapshots beyond the eight tiles (legacy tanks beside eight placed tanks, or extra tanks) go
     // into the tanks holding no fish or output, so their state isn't lost with the removed tanks.
     Queue<PondSnapshot> unplaced = new(snapshots.Skip(furnitureTanks.Count).Where(snapshot => snapshot.HoldsState));
-    foreach (FishTankFurniture tank in furnitureTanks.Where(tank => !PondSnapshot.FromTank(tank).HoldsState))
-      if (unplaced.TryDequeue(out PondSnapshot snapshot))
-        snapshot.Apply(tank);
+    foreach (FishTankFurniture tank in furnitureTanks.Where(tank => unplaced.Count > 0 && !PondSnapshot.FromTank(tank).HoldsState))
+      unplaced.Dequeue().Apply(tank);
   }
 
   private static void ApplyDefaultDecor(Building aquarium, GameLocation interior)
